@@ -8,7 +8,7 @@ public static class Seed
 {
     public static readonly string[] ProductionHosts = ["SRV-HV-SBOX1", "SRV-HV-SBOX2", "SRV-HV-SBOX3"];
 
-    public static async Task EnsureAsync(LabPortalDbContext db, string localHostname, CancellationToken ct = default)
+    public static async Task EnsureAsync(LabPortalDbContext db, string localHostname, string? adminSam = null, CancellationToken ct = default)
     {
         // Runs before the provider-specific steps. On SQLite every ALTER failure is ignored, so a
         // stale or empty database still gets through to EnsureSqliteAsync. On SQL Server each
@@ -78,9 +78,10 @@ public static class Seed
 
         // Bootstrap the configured user as a PortalUsers row (not blocking auth — that reads AD — but
         // the seed exists so promoting/demoting via the Users page works against a known row).
-        if (!await db.PortalUsers.AnyAsync(u => u.SamAccountName.ToLower() == "jdoe", ct))
+        if (!string.IsNullOrWhiteSpace(adminSam)
+            && !await db.PortalUsers.AnyAsync(u => u.SamAccountName.ToLower() == adminSam.ToLower(), ct))
         {
-            db.PortalUsers.Add(new PortalUser { SamAccountName = "jdoe", IsAdmin = true });
+            db.PortalUsers.Add(new PortalUser { SamAccountName = adminSam, IsAdmin = true });
         }
 
         // One save commits the seeded hosts and user together. It comes after the Ensure*Table

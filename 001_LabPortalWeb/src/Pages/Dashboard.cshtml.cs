@@ -5,6 +5,7 @@ using LabPortal.Data;
 using LabPortal.Web.Services;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
+using Host = LabPortal.Core.Host;
 
 namespace LabPortal.Web.Pages;
 

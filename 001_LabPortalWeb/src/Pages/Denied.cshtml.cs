@@ -39,7 +39,7 @@ public class DeniedModel : PageModel
         try
         {
             var asm = typeof(DeniedModel).Assembly.Location;
-            AppStamp = File.GetLastWriteTime(asm).ToString("yyyy-MM-dd HH:mm");
+            AppStamp = System.IO.File.GetLastWriteTime(asm).ToString("yyyy-MM-dd HH:mm");
         }
         catch
         {

@@ -24,7 +24,7 @@ namespace LabPortal.Web.Pages
                 var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LabPortal");
                 Directory.CreateDirectory(dir);
                 var log = Path.Combine(dir, "error.txt");
-                File.AppendAllText(log, DateTime.Now.ToString("o") + " " + Request.Path + Environment.NewLine + ex + Environment.NewLine);
+                System.IO.File.AppendAllText(log, DateTime.Now.ToString("o") + " " + Request.Path + Environment.NewLine + ex + Environment.NewLine);
             }
             catch
             {

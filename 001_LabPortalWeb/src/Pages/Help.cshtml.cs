@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(LabPortal.Web.Pages.Pages_Help), @"mvc.1.0.razor-page", @"/Pages/Help.cshtml")]
 
 namespace LabPortal.Web.Pages
 {

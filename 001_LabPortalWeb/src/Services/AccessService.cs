@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LabPortal.Core.Entities;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 

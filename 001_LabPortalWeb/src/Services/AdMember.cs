@@ -1,7 +1,6 @@
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Security.Cryptography;
-using LabPortal.Core.Entities;
 
 namespace LabPortal.Web.Services
 {

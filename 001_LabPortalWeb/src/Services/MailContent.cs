@@ -2,20 +2,6 @@ using System.Text.RegularExpressions;
 
 namespace LabPortal.Web.Services;
 
-/// <summary>One block inside the HTML layout.</summary>
-public abstract record MailBlock
-{
-    /// <summary>
-    /// Block kinds in the HTML layout.
-    /// </summary>
-    public sealed record Paragraph(string Text) : MailBlock;
-    public sealed record FactTable(List<(string Key, string Value)> Rows) : MailBlock;
-    public sealed record Note(string Text, MailTone Tone) : MailBlock;
-    public sealed record Items(string Title, List<string> Values, string? More) : MailBlock;
-    public sealed record Grid(string Title, string[] Headers, List<MailTableRow> Rows, string? More) : MailBlock;
-    public sealed record CodeBlock(string Title, string Code) : MailBlock;
-}
-
 /// <summary>
 /// Fluent builder. Blocks stay in the order they were added, and blank input adds no block.
 /// </summary>

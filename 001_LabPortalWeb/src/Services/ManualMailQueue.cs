@@ -76,7 +76,7 @@ public sealed class ManualMailQueue : BackgroundService
                     {
                         // A false result is a failure with no exception, so it adds no text to
                         // firstError.
-                        if (await mail.SendAsync(to, content, stoppingToken))
+                        if (await mail.SendAsync([to], content, stoppingToken))
                         {
                             sent++;
                         }

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Mail;
-using LabPortal.Core.Entities;
-using LabPortal.Core.Services;
 using Microsoft.Extensions.Logging;
 
 namespace LabPortal.Web.Services;

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.EntityFrameworkCore;
 using System.Text.RegularExpressions;
+using Host = LabPortal.Core.Host;
 
 namespace LabPortal.Web.Pages.Admin;
 
@@ -210,7 +211,7 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
         {
             // A failure is caught, shown and logged as TemplateTestFailed. The log is saved in
             // both cases.
-            await mailer.SendAsync(to, mail, ct, force: true);
+            await mailer.SendAsync(to, mail, ct, required: true);
             TempData["TplOk"] = $"Test \"{label}\" sent to {string.Join(", ", to)}.";
             AdminLog.Add(db, actor.Current.Sam, "Mail", "template", "TemplateTestSent",
                 $"\"{label}\" to {string.Join(", ", to)}");
