@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using LabPortal.Data;
 using LabPortal.Web.Services;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -67,6 +68,12 @@ if (windowsAuth)
 {
     builder.Services.AddAuthentication("Windows");
     builder.Services.Configure<IISServerOptions>(o => o.AutomaticAuthentication = true);
+}
+else
+{
+    // Dev mode signs nobody in; this scheme only answers a page's Forbid() with the Denied page.
+    builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+        .AddCookie(o => o.AccessDeniedPath = "/Denied");
 }
 
 builder.Services.Configure<HostOptions>(o =>

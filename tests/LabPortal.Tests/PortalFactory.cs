@@ -3,6 +3,10 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
+// The app keeps some state in statics (mass-missing holds, last raw Notes, learned mail origin):
+// test classes run one at a time so that no two apps share it at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LabPortal.Tests;
 
 /// <summary>The portal as Program builds it, on its own SQLite file; settings overridable per test class.</summary>

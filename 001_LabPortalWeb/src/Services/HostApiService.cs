@@ -685,7 +685,7 @@ public sealed partial class HostApiService
                         // Only lab-domain accounts are looked up in the directory; others are used as given.
                         mail = user.Trim();
                     }
-                    if (mail is not null)
+                    if (mail is not null && mail != parsed.OwnerEmail)
                     {
                         vm.Notes = VmNotes.WithOwner(vm.Notes, mail);
                         parsed = VmNotes.Parse(vm.Notes);

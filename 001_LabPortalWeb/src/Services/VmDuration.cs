@@ -130,7 +130,7 @@ public sealed class VmDuration
             _db.Jobs.Add(new Job
             {
                 Type = "SetNotes", Status = "Queued", HostId = vm.HostId, VirtualMachineId = vm.Id,
-                PayloadJson = System.Text.Json.JsonSerializer.Serialize(new { vm.VmName, vm.HyperVId, Notes = newNotes }),
+                PayloadJson = System.Text.Json.JsonSerializer.Serialize(new { vmName = vm.VmName, hyperVId = vm.HyperVId, notes = newNotes }),
             });
 
             audit.Add(new AuditLog

@@ -135,7 +135,7 @@ public sealed class VmLifecycle
             {
                 j.Status = "Failed";
                 j.CompletedAtUtc = now;
-                j.ResultJson = JsonSerializer.Serialize(new { error = "MAX_ATTEMPTS", message = $"Not finished after {j.Attempts} attempts." });
+                j.ResultJson = JsonSerializer.Serialize(new { code = "MAX_ATTEMPTS", message = $"Not finished after {j.Attempts} attempts." });
                 message = $"MAX_ATTEMPTS: not finished after {j.Attempts} attempts.";
             }
             else if (j.Attempts < MaxJobAttempts)
@@ -149,7 +149,7 @@ public sealed class VmLifecycle
             {
                 j.Status = "Failed";
                 j.CompletedAtUtc = now;
-                j.ResultJson = JsonSerializer.Serialize(new { error = "TIMEOUT", message = $"Claimed by {j.ClaimedBy} and never finished ({j.Attempts} attempts)." });
+                j.ResultJson = JsonSerializer.Serialize(new { code = "TIMEOUT", message = $"Claimed by {j.ClaimedBy} and never finished ({j.Attempts} attempts)." });
                 message = $"TIMEOUT: claimed by {j.ClaimedBy ?? "?"} and never finished after {j.Attempts} attempts — failed.";
             }
             _db.JobLogs.Add(new JobLog { JobId = j.Id, Level = "WARN", Message = message });
