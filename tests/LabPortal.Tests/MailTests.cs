@@ -126,14 +126,14 @@ public class MailTests
 
     private static IEmailSender Mailer(PortalFactory app) => app.Services.GetRequiredService<IEmailSender>();
 
-    private static PortalFactory GraphPortal(WebApplication graph) => new PortalFactory()
+    internal static PortalFactory GraphPortal(WebApplication graph) => new PortalFactory()
         .With("Lab:Smtp:Enabled", "true").With("Lab:Graph:Transport", "Graph").With("Lab:Graph:Auth", "Secret")
         .With("Lab:Graph:TenantId", Tenant).With("Lab:Graph:ClientId", Client).With("Lab:Graph:Sender", From)
         .With("Lab:Graph:ClientSecret", Secret)
         .With("Lab:Graph:AuthorityHost", graph.Urls.First()).With("Lab:Graph:ApiBase", graph.Urls.First());
 
     /// <summary>The Graph stand-in, in this process on a free loopback port.</summary>
-    private static async Task<(WebApplication, GraphStandIn)> StartGraphAsync(params string[] args)
+    internal static async Task<(WebApplication, GraphStandIn)> StartGraphAsync(params string[] args)
     {
         var builder = WebApplication.CreateBuilder(["--TenantId", Tenant, "--ClientId", Client, "--ClientSecret", Secret, .. args]);
         builder.WebHost.UseUrls("http://127.0.0.1:0");
