@@ -36,7 +36,7 @@ public class PageTests
         });
 
     /// <summary>GETs the page and returns its body and the antiforgery token of its first form.</summary>
-    private static async Task<(string Html, string Token)> OpenAsync(HttpClient client, string url)
+    internal static async Task<(string Html, string Token)> OpenAsync(HttpClient client, string url)
     {
         var response = await client.GetAsync(url);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -45,7 +45,7 @@ public class PageTests
         return (html, m.Success ? m.Groups[1].Value : "");
     }
 
-    private static async Task<string> PostAsync(HttpClient client, string url, string token, params (string Key, string Value)[] fields)
+    internal static async Task<string> PostAsync(HttpClient client, string url, string token, params (string Key, string Value)[] fields)
     {
         var body = new List<KeyValuePair<string, string>> { new("__RequestVerificationToken", token) };
         body.AddRange(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
@@ -231,7 +231,7 @@ public class PageTests
     }
 
     [Fact]
-    public async Task DeniedAndErrorPagesOpen()
+    public async Task DeniedErrorAndHelpPagesOpen()
     {
         using var app = new PortalFactory();
         var client = app.CreateClient();
@@ -241,5 +241,7 @@ public class PageTests
         Assert.Contains("App build", denied);
         var (error, _) = await OpenAsync(client, "/Error");
         Assert.Contains("Unexpected error.", error);
+        var (help, _) = await OpenAsync(client, "/Help");
+        Assert.Contains("Duration: 2026-12-31", help);
     }
 }
