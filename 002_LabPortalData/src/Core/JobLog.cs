@@ -6,7 +6,6 @@ public class JobLog
     public int Id { get; set; }
     public int JobId { get; set; }
     public Job? Job { get; set; }
-    public DateTime AtUtc { get; set; } = DateTime.UtcNow;
     public string Level { get; set; } = "INFO";
     public string Message { get; set; } = "";
 }
