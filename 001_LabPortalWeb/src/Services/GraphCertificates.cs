@@ -41,7 +41,7 @@ public static class GraphCertificates
         using var cert = Find(clean);
         if (cert == null) return new CertStatus(false, $"certificate {clean} not found in the certificate store", null);
         var notAfter = cert.NotAfter.ToUniversalTime();
-        if (!cert.HasPrivateKey) return new CertStatus(false, $"certificate {cert.Subject} has no private key", notAfter);
+        if (!cert.HasPrivateKey) return new CertStatus(false, $"certificate {cert.Subject} has no private key", null);
         if (notAfter < DateTime.UtcNow) return new CertStatus(false, $"certificate {cert.Subject} expired on {notAfter:yyyy-MM-dd}", notAfter);
         return new CertStatus(true, $"{cert.Subject}, valid until {notAfter:yyyy-MM-dd}", notAfter);
     }
