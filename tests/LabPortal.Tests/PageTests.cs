@@ -95,10 +95,11 @@ public class PageTests
         using var app = new PortalFactory();
         await AddVmAsync(app, v => v.ExpirationDate = DateOnly.FromDateTime(DateTime.UtcNow.AddDays(2)));
         await AddVmAsync(app, v => { v.VmName = "beta-vm"; v.Status = VmStatus.Off; });
+        await AddVmAsync(app, v => v.VmName = "gamma-vm");
         var (html, _) = await OpenAsync(app.CreateClient(), "/Dashboard");
 
-        Assert.Contains("<tr><th>VMs</th><td>2</td></tr>", html);
-        Assert.Contains("<tr><th>Running</th><td>1</td></tr>", html);
+        Assert.Contains("<tr><th>VMs</th><td>3</td></tr>", html);
+        Assert.Contains("<tr><th>Running</th><td>2</td></tr>", html);
         Assert.Contains("<tr><th>Off</th><td>1</td></tr>", html);
         Assert.Contains("<a href=\"/?filter=expiring\">1</a>", html);
         Assert.Contains(Environment.MachineName, html);
