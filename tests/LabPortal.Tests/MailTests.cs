@@ -126,13 +126,11 @@ public class MailTests
 
     private static IEmailSender Mailer(PortalFactory app) => app.Services.GetRequiredService<IEmailSender>();
 
-    internal static PortalFactory GraphPortal(WebApplication graph) => GraphPortal(graph.Urls.First());
-
-    internal static PortalFactory GraphPortal(string url) => new PortalFactory()
+    internal static PortalFactory GraphPortal(WebApplication graph) => new PortalFactory()
         .With("Lab:Smtp:Enabled", "true").With("Lab:Graph:Transport", "Graph").With("Lab:Graph:Auth", "Secret")
         .With("Lab:Graph:TenantId", Tenant).With("Lab:Graph:ClientId", Client).With("Lab:Graph:Sender", From)
         .With("Lab:Graph:ClientSecret", Secret)
-        .With("Lab:Graph:AuthorityHost", url).With("Lab:Graph:ApiBase", url);
+        .With("Lab:Graph:AuthorityHost", graph.Urls.First()).With("Lab:Graph:ApiBase", graph.Urls.First());
 
     /// <summary>The Graph stand-in, in this process on a free loopback port.</summary>
     internal static async Task<(WebApplication, GraphStandIn)> StartGraphAsync(params string[] args)

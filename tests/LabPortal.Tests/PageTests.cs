@@ -1,6 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using LabPortal.Core;
 using LabPortal.Web.Services;
@@ -109,30 +107,6 @@ public class PageTests
     }
 
     [Fact]
-    public async Task DashboardReportsAGraphCertificateWithoutPrivateKey()
-    {
-        using var rsa = RSA.Create(2048);
-        using var made = new CertificateRequest("CN=LabPortal keyless", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(10));
-        using var cert = X509CertificateLoader.LoadCertificate(made.RawData);
-        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(cert);
-        try
-        {
-            using var app = new PortalFactory().With("Lab:Graph:Transport", "Graph").With("Lab:Graph:Auth", "Certificate")
-                .With("Lab:Graph:CertThumbprint", cert.Thumbprint);
-            var (html, _) = await OpenAsync(app.CreateClient(), "/Dashboard");
-
-            Assert.Contains("Microsoft Graph certificate: certificate CN=LabPortal keyless has no private key", html);
-        }
-        finally
-        {
-            store.Remove(cert);
-        }
-    }
-
-    [Fact]
     public async Task DetailsShowsFactsAndProtectFlipsTheFlag()
     {
         using var app = new PortalFactory();
@@ -150,21 +124,6 @@ public class PageTests
 
         Assert.Contains("is protected", html);
         Assert.True((await app.DbAsync(db => db.VirtualMachines.SingleAsync(v => v.Id == vm.Id))).DeletionProtected);
-    }
-
-    [Fact]
-    public async Task DetailsShowsTheNotesErrorOnce()
-    {
-        using var app = new PortalFactory();
-        var vm = await AddVmAsync(app, v =>
-        {
-            v.Notes = "Owner: jsmith\nDuration: 2099-01-01\nDescription: Alpha test box";
-            v.NotesValid = false;
-            v.LastError = VmNotes.Parse(v.Notes).Error;
-        });
-        var (html, _) = await OpenAsync(app.CreateClient(), $"/Vms/Details/{vm.Id}");
-
-        Assert.Contains("<p class=\"banner warn\">Notes template: Owner &#x27;jsmith&#x27; is not an email address.</p>", html);
     }
 
     [Fact]

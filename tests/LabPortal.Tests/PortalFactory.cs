@@ -1,7 +1,6 @@
 using LabPortal.Data;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 
 // The app keeps some state in statics (mass-missing holds, last raw Notes, learned mail origin):
@@ -19,7 +18,6 @@ public class PortalFactory : WebApplicationFactory<Program>
         ["Lab:SimulateHostAgent"] = "false",
         ["Lab:DevUserSam"] = "jdoe",
     };
-    private Action<IServiceCollection> _services = _ => { };
 
     public PortalFactory With(string key, string? value)
     {
@@ -27,18 +25,10 @@ public class PortalFactory : WebApplicationFactory<Program>
         return this;
     }
 
-    /// <summary>Adds registrations after Program's own.</summary>
-    public PortalFactory WithServices(Action<IServiceCollection> configure)
-    {
-        _services += configure;
-        return this;
-    }
-
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("Lab:Database", _db);
         foreach (var (key, value) in _settings) builder.UseSetting(key, value);
-        builder.ConfigureTestServices(_services);
     }
 
     /// <summary>Runs work against the app's own database.</summary>

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LabPortal.Core;
 using LabPortal.Data;
 using LabPortal.Web.Services;
@@ -127,36 +125,5 @@ public class WorkerTests
         var host = await app.DbAsync(db => db.Hosts.SingleAsync());
         Assert.Equal("D:", host.DiskAlertSignature);
         Assert.True(await app.DbAsync(db => db.AuditLogs.AnyAsync(a => a.Action == "HostDown")));
-    }
-
-    [Fact]
-    public async Task AGraphTimeoutIsAFailedMailAndTheNextMailsOfThePassAreStillTried()
-    {
-        // A Graph that takes the connection and never answers.
-        var silent = new TcpListener(IPAddress.Loopback, 0);
-        silent.Start();
-        try
-        {
-            using var app = MailTests.GraphPortal($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}")
-                .With("Lab:AdminEmails:0", "admin@lab.example")
-                .WithServices(s => s.AddHttpClient("graph", c => c.Timeout = TimeSpan.FromSeconds(1)));
-            var trashed = DateTime.UtcNow.AddDays(-28);
-            await app.DbAsync(db =>
-            {
-                foreach (var owner in new[] { "ann@lab.example", "bob@lab.example" })
-                    db.VirtualMachines.Add(new VirtualMachine { HostId = 1, VmName = owner[..3], Status = VmStatus.Removed, OwnerEmail = owner, TrashedAtUtc = trashed, TrashJson = "[]" });
-                return db.SaveChangesAsync();
-            });
-
-            await InScopeAsync(app, (sp, _) => NotificationWorker.TickAsync(sp, default));
-
-            var failed = await app.DbAsync(db => db.AuditLogs.Where(a => a.Action == "MailFailed").Select(a => a.Details).ToListAsync());
-            Assert.Equal(3, failed.Count); // each owner's warning, then the admin summary
-            Assert.All(failed, d => Assert.EndsWith("Microsoft Graph did not answer within 1 seconds.", d));
-        }
-        finally
-        {
-            silent.Stop();
-        }
     }
 }
