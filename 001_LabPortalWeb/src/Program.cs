@@ -221,7 +221,8 @@ if (windowsAuth)
         {
             var authHeader = ctx.Request.Headers.Authorization.ToString();
             WriteDiag("auth.txt", $"no-user {ctx.Request.Path} ip={ctx.Connection.RemoteIpAddress} AUTH_USER={ctx.GetServerVariable("AUTH_USER")} LOGON_USER={ctx.GetServerVariable("LOGON_USER")} AUTH_TYPE={ctx.GetServerVariable("AUTH_TYPE")} Authorization={(authHeader.Length == 0 ? "(none)" : authHeader.Split(' ', 2)[0])}");
-            await next();
+            // 401 is the Windows challenge: IIS adds the Negotiate/NTLM headers.
+            ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;
         }
 
@@ -326,7 +327,7 @@ void MapHostApi(string prefix)
         var b = await ReadJsonAsync(req);
         var host = HostIdentity(req, b);
         if (host == null) return Results.BadRequest("missing X-Lab-Host");
-        int? pct = b.ValueKind == JsonValueKind.Object && b.TryGetProperty("percent", out var p) && p.ValueKind == JsonValueKind.Number ? p.GetInt32() : null;
+        int? pct = b.ValueKind == JsonValueKind.Object && b.TryGetProperty("percent", out var p) && p.ValueKind == JsonValueKind.Number ? (int)p.GetDouble() : null;
         await api.ProgressAsync(id, host, Str(b, "step") ?? "", pct, ct);
         return Results.Ok();
     }).AllowAnonymous();
@@ -426,7 +427,7 @@ static async Task<JsonElement> ReadJsonAsync(HttpRequest req)
 }
 
 static string? Str(JsonElement el, string name)
-    => el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) ? v.GetString() : null;
+    => el.ValueKind == JsonValueKind.Object && el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
 static void WriteDiag(string file, string text)
 {

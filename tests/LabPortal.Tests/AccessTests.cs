@@ -1,5 +1,6 @@
 using System.Net;
 using LabPortal.Core;
+using LabPortal.Web.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace LabPortal.Tests;
@@ -41,5 +42,16 @@ public class AccessTests
         var rdp = await client.GetAsync("/rdp/1");
         Assert.Equal(HttpStatusCode.OK, rdp.StatusCode);
         Assert.Contains("full address:s:10.0.0.1", await rdp.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task WithWindowsAuthARequestWithoutAnIdentityIsChallengedAndALoginWithoutAccountIsAsked()
+    {
+        using var app = new PortalFactory().With("Lab:RequireWindowsAuth", "true");
+        var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/")).StatusCode);
+        Assert.Equal("ok", await client.GetStringAsync("/healthz"));
+        Assert.Equal("Enter account and password.", WindowsAccess.ValidatePassword(new LabOptions(), null, "secret"));
     }
 }

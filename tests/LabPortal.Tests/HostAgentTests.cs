@@ -26,7 +26,7 @@ public class HostAgentTests : IDisposable
 
     private static object Vm(string name, string notes = Notes, int cpu = 2) => new
     {
-        name, state = "Running", notes, processorCount = cpu,
+        name, state = "Running", notes, processorCount = cpu, hyperVId = Guid.Empty,
         disks = new[] { new { path = $@"C:\Users\Public\Documents\Hyper-V\Virtual Hard Disks\{name}.vhdx" } },
     };
 

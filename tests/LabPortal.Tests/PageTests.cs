@@ -178,6 +178,10 @@ public class PageTests
         Assert.Contains("alice added.", html);
         var alice = await app.DbAsync(db => db.PortalUsers.SingleAsync(u => u.SamAccountName == "alice"));
         Assert.True(alice.IsAdmin);
+
+        html = await PostAsync(client, "/Admin/Users?handler=AdRemove", token, ("sam", "alice"), ("group", "Domain Admins"));
+
+        Assert.Contains("Only LAB-Portal-Admins and LAB-Portal-Users can be changed here.", html);
     }
 
     [Fact]

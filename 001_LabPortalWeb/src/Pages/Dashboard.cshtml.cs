@@ -367,7 +367,7 @@ public class DashboardModel(LabPortalDbContext db, ActorAccessor actor, AppSetti
 
     static readonly string[] StatusOrder = [VmStatus.Running, VmStatus.Off, VmStatus.Saved, VmStatus.Paused, VmStatus.Decom, VmStatus.Missing, "Other"];
 
-    static string[] ExpiryLabels(int notice) => ["Expired", $"≤{notice} days", notice < 30 ? $"{notice + 1}–30 days" : "≤30 days", "31–90 days", "Later", "No duration"];
+    static string[] ExpiryLabels(int notice) => new[] { "Expired", $"≤{notice} days", notice < 30 ? $"{notice + 1}–30 days" : "≤30 days", "31–90 days", "Later", "No duration" }.Distinct().ToArray();
 
     /// <summary>
     /// The returned strings must match ExpiryLabels exactly. Bucket drops any value that matches no

@@ -625,8 +625,8 @@ public sealed partial class HostApiService
             ? BootFrom(item)
             : null;
 
-        if (Guid.TryParse(Str(item, "hyperVId"), out var g))
-            vm.HyperVId = g;
+        if (hyperVId is not null)
+            vm.HyperVId = hyperVId;
 
         vm.Generation = Num(item, "generation");
         vm.ProcessorCount = Num(item, "processorCount");

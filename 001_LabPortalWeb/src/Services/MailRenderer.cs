@@ -218,7 +218,7 @@ public static class MailRenderer
                     }
                     // Code is escaped first and then gets <br> for newlines. pre-wrap keeps runs
                     // of spaces and indentation.
-                    sb.Append($"<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\"><tr><td bgcolor=\"#0e1013\" style=\"background:#0e1013;border:1px solid {Line};border-radius:8px;padding:12px 14px;font-family:{Mono};font-size:12.5px;line-height:1.55;color:#d6dde3;white-space:pre-wrap;\">{E(cb.Code).Replace("\n", "<br>")}</td></tr></table>");
+                    sb.Append($"<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\"><tr><td bgcolor=\"#0e1013\" style=\"background:#0e1013;border:1px solid {Line};border-radius:8px;padding:12px 14px;font-family:{Mono};font-size:12.5px;line-height:1.55;color:#d6dde3;white-space:pre-wrap;\">{E(cb.Code.ReplaceLineEndings("\n")).Replace("\n", "<br>")}</td></tr></table>");
                     break;
             }
             sb.Append("</td></tr>");

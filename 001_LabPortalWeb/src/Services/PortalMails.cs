@@ -89,7 +89,9 @@ public static class PortalMails
                 : "It was shut down from the guest OS."));
         VmFacts(m, vm, hostname, ("Duration", $"{vm.ExpirationDate:yyyy-MM-dd}"), ("Removal", D(removeOn)));
         m.Callout($"On **{D(removeOn)}** the VM will be removed and its disks moved to the host trash " +
-                  $"({Days(o.TrashRetentionDaysSafe)} more to restore, then deleted permanently).");
+                  (o.AutoPurgeTrashEnabled
+                      ? $"({Days(o.TrashRetentionDaysSafe)} more to restore, then deleted permanently)."
+                      : "(they stay there until an admin deletes them)."));
         m.P("**To keep it:** extend Duration (VM page → Extend, or Hyper-V Notes). That cancels Decom. Then start the VM again.");
         return m.Button("Open the VM in LAB Portal", VmLink(vm)).WithFooter(OwnerFooter);
     }

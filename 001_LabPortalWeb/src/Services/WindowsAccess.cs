@@ -143,17 +143,15 @@ public static class WindowsAccess
     /// <summary>Verify username + password against the lab domain (used by the form login).</summary>
     public static string? ValidatePassword(LabOptions o, string? userName, string? password)
     {
-        var sam = SamOf(userName!);
+        var sam = SamOf(userName ?? "");
         if (string.IsNullOrWhiteSpace(sam) || string.IsNullOrEmpty(password)) return "Enter account and password.";
         try
         {
             var server = string.IsNullOrWhiteSpace(o.Domain) ? o.NetBios : o.Domain;
             using var ctx = new PrincipalContext(ContextType.Domain, server);
-            // Three name forms are tried in turn: the bare SAM, then UPN, then NETBIOS\SAM. The
-            // first success returns null, which means the credentials are valid.
+            // One bind only, so a wrong password counts once against the account's lockout. Null
+            // means the credentials are valid.
             if (ctx.ValidateCredentials(sam, password)) return null;
-            if (ctx.ValidateCredentials(sam + "@" + o.Domain, password)) return null;
-            if (ctx.ValidateCredentials(o.NetBios + "\\" + sam, password)) return null;
             return "Wrong account or password.";
         }
         catch (Exception ex)
@@ -618,7 +616,8 @@ public static class WindowsAccess
                 try { if (u.IsMemberOf(g)) return true; }
                 catch { /* ignore */ }
 
-                foreach (var p in g.GetMembers(true))
+                using var members = g.GetMembers(true);
+                foreach (var p in members)
                 {
                     try
                     {
@@ -774,8 +773,8 @@ public static class WindowsAccess
         if (value.Equals(group, StringComparison.OrdinalIgnoreCase)) return true;
         if (value.Equals(o.NetBios + "\\" + group, StringComparison.OrdinalIgnoreCase)) return true;
         if (value.Equals(o.Domain + "\\" + group, StringComparison.OrdinalIgnoreCase)) return true;
-        // The last rule accepts any domain prefix, so "OTHER\group" also matches.
-        return value.EndsWith("\\" + group, StringComparison.OrdinalIgnoreCase);
+        // The DNS domain's first label is the last lab form; another domain's group does not match.
+        return value.Equals(o.Domain.Split('.')[0] + "\\" + group, StringComparison.OrdinalIgnoreCase);
     }
 
     private static string StripDomain(string group, LabOptions o)

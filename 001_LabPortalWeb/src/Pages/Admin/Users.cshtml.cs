@@ -72,6 +72,12 @@ public class UsersModel : PageModel
         if (!_actor.Current.IsAdmin) return Forbid();
         var name = VmNaming.SamPart(sam ?? "");
         var options = _settings.Current;
+        if (!string.Equals(group, options.AdminGroup, StringComparison.OrdinalIgnoreCase) &&
+            !string.Equals(group, options.UserGroup, StringComparison.OrdinalIgnoreCase))
+        {
+            TempData["Error"] = $"Only {options.AdminGroup} and {options.UserGroup} can be changed here.";
+            return RedirectToPage();
+        }
         if (string.Equals(group, options.AdminGroup, StringComparison.OrdinalIgnoreCase) &&
             string.Equals(name, _actor.Current.Sam, StringComparison.OrdinalIgnoreCase))
         {
