@@ -190,12 +190,13 @@ public static class WindowsAccess
         var users = InspectGroup(name, o, o.UserGroup);
         string? err = admins.Error ?? users.Error;
         // A distribution-group message overrides any lookup error. "User group not found" is
-        // reported only when no other error exists.
+        // reported only when no other error exists and the account was looked up at all.
         if (admins.Found && !admins.Security)
             err = $"'{admins.Sam}' is a distribution group — portal needs a security group.";
         else if (users.Found && !users.Security)
             err = $"'{users.Sam}' is a distribution group — portal needs a security group.";
-        else if (!users.Found && !string.IsNullOrEmpty(o.UserGroup) && err == null)
+        else if (!users.Found && !string.IsNullOrEmpty(o.UserGroup) && err == null
+                 && !string.IsNullOrWhiteSpace(name) && !IsJunk(name) && !IsMachineAccount(name))
             err = $"AD group '{o.UserGroup}' was not found (check sAMAccountName).";
 
         return new AccessSnapshot
