@@ -1,7 +1,7 @@
 using LabPortal.Core;
 
 namespace LabPortal.Web.Services;
-#region Notification settings
+#region Lab settings
 
 /// <summary>
 /// Settings shared by the lab.
