@@ -35,11 +35,11 @@ namespace LabPortal.Web.Services
     public sealed class AdGroupInfo
     {
         public bool Found { get; set; }
-        public string Requested { get; set; } = "";      // الصيغة المطلوبة
-        public string? Sam { get; set; }                 // sAMAccountName داخل AD إن وُجد
-        public string? Dn { get; set; }                  // Distinguished Name إن وُجد
-        public bool Security { get; set; }               // هل هو Security group?
-        public bool Member { get; set; }                 // هل المستخدم عضو؟
-        public string? Error { get; set; }               // لو فيه خطأ في البحث
+        public string Requested { get; set; } = "";      // the form as requested
+        public string? Sam { get; set; }                 // sAMAccountName in AD, if found
+        public string? Dn { get; set; }                  // Distinguished Name, if found
+        public bool Security { get; set; }               // is it a Security group?
+        public bool Member { get; set; }                 // is the user a member?
+        public string? Error { get; set; }               // set when the lookup failed
     }
 }

@@ -5,8 +5,8 @@ using Microsoft.Extensions.Logging;
 namespace LabPortal.Web.Services;
 
 /// <summary>
-/// SMTP-mailöverföring med de sparade SMTP-inställningarna (Settings-sidan).
-/// Sänder alltid med både ren text och HTML (alternativa vyer).
+/// SMTP mail transport with the saved SMTP settings (Settings page).
+/// Always sends both plain text and HTML (alternate views).
 /// </summary>
 public sealed class SmtpEmailSender : IEmailSender
 {

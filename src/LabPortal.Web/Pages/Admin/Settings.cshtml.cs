@@ -6,10 +6,10 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace LabPortal.Web.Pages.Admin;
 
 /// <summary>
-/// Administratorska stranica za AD/Entra i mail podešavanja portala.
+/// Admin page for the portal's AD/Entra and mail settings.
 /// 
-/// Stranica mora pisati i isključivo čuvati javne vrijednosti, dok tajne
-/// svaki put ostaju izvan HTML-a.
+/// The page may write and keep only public values; secrets always
+/// stay out of the HTML.
 /// </summary>
 public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSender mail, GraphEmailSender graph) : PageModel
 {
@@ -19,7 +19,7 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
     private readonly IEmailSender _mail = mail;
     private readonly GraphEmailSender _graph = graph;
 
-    // ------------------------ formularski vezani skalari ------------------------
+    // ------------------------ form-bound values ------------------------
 
     [BindProperty] public string NetBios { get; set; } = "";
     [BindProperty] public string Domain { get; set; } = "";
@@ -85,15 +85,15 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
     [BindProperty] public string GraphCertThumbprint { get; set; } = "";
     [BindProperty] public bool GraphSaveToSentItems { get; set; } = true;
 
-    // ------------------------ stanje prikaza ------------------------
+    // ------------------------ display state ------------------------
 
     public bool HasAdPassword { get; private set; }
     public bool HasSmtpPassword { get; private set; }
     public bool HasGraphSecret { get; private set; }
 
     /// <summary>
-    /// Sažetak certifikata portala. Popunjava ga Fill
-    /// samo kad je thumbprint certifikata postavljen.
+    /// Summary of the portal's certificate. Fill sets it
+    /// only when a certificate thumbprint is set.
     /// </summary>
     public GraphCertificates.CertStatus? CertStatus { get; private set; }
     public string? UpdatedBy { get; private set; }
@@ -177,7 +177,7 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
         // when the test address is rejected.
         await _settings.SaveAsync(FromForm(), AdPassword, SmtpPassword, _actor.Current.Sam, ct);
 
-        // U polje za test smije se upisati proizvoljna adresa. Ona se ne sprema u postavke.
+        // Any address may be typed into the test field. It is not stored in the settings.
         var dest = TestTo?.Trim() ?? "";
         if (!PortalMail.LooksLikeEmail(dest))
         {
@@ -206,8 +206,8 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
     }
 
     /// <summary>
-    /// Provjerava same vjerodajnice klijenta (za
-    /// razliku od testa koji želi vidjeti postoji li poštanski sandučić).
+    /// Checks the client credentials alone (unlike the
+    /// test email, which also shows whether the mailbox exists).
     /// </summary>
     public async Task<IActionResult> OnPostTestGraphAsync(CancellationToken ct)
     {
@@ -274,7 +274,7 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
             Environment.NewLine,
             o.AdminEmails ?? []);
 
-        // Mail i lifecycle postavke.
+        // Mail and lifecycle settings.
         MailExpiryEnabled = o.MailExpiryEnabled;
         MailDiskAlertEnabled = o.MailDiskAlertEnabled;
         MailNotifyOwners = o.MailNotifyOwners;
@@ -320,7 +320,7 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
         AdPassword = "";
         SmtpPassword = "";
 
-        // Nakon Send test: vrati ono što je korisnik tipkao. Inače pretpostavi prvi admin-mail.
+        // After Send test: bring back what the user typed. Otherwise assume the first admin mail.
         var testPrefill = TempData["TestTo"] as string;
         // Priority order: the address typed before a test send, then an address already bound,
         // then the first admin email, otherwise "".
