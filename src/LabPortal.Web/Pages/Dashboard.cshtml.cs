@@ -222,8 +222,8 @@ public class DashboardModel(LabPortalDbContext db, ActorAccessor actor, AppSetti
         foreach (var hold in HostApiService.MassMissingHolds)
         {
             // Falls back to "#id" when the held host is not in the list.
-            var name = hosts.FirstOrDefault(h => h.Id == hold.Item1)?.Hostname ?? $"#{hold.Item1}";
-            items.Add(new("bad", $"Host {name}: {hold.Item3} VM(s) vanished from inventory at once - held since {hold.Item2.ToPortalTime():HH:mm}, check Hyper-V on the host",
+            var name = hosts.FirstOrDefault(h => h.Id == hold.HostId)?.Hostname ?? $"#{hold.HostId}";
+            items.Add(new("bad", $"Host {name}: {hold.Gone} VM(s) vanished from inventory at once - held since {hold.SinceUtc.ToPortalTime():HH:mm}, check Hyper-V on the host",
                 "/Admin/Hosts"));
         }
 

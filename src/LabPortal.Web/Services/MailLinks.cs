@@ -40,7 +40,7 @@ public static class MailLinks
         return Uri.TryCreate(u, UriKind.Absolute, out var ok) &&
                (ok.Scheme == Uri.UriSchemeHttp || ok.Scheme == Uri.UriSchemeHttps)
             ? ok.GetLeftPart(UriPartial.Path).TrimEnd('/')
-            : (string)null;
+            : null;
     }
 
     /// <summary>

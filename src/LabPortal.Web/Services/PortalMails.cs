@@ -341,7 +341,7 @@ public static class PortalMails
         m.P("These VMs have no valid Owner, Duration or Description in their Hyper-V Notes. They never get expiry notices, and without a Duration they are never cleaned up.");
         // At most 100 VMs are listed by name. The rest are counted in one closing line, so a long
         // list does not bloat the mail.
-        m.List(null, vms.Take(100).Select(v => (string)$"**{v.VmName}** ({v.Host?.Hostname}) - {PortalNotifier.NotesProblem(v)}"), vms.Count > 100 ? $"... and {vms.Count - 100} more." : null);
+        m.List(null, vms.Take(100).Select(v => $"**{v.VmName}** ({v.Host?.Hostname}) - {PortalNotifier.NotesProblem(v)}"), vms.Count > 100 ? $"... and {vms.Count - 100} more." : null);
         m.P("Fix them in LAB Portal (VM page → Owner / Description / Extend) or in Hyper-V Notes:");
         m.Code("Hyper-V Notes template", "Owner: name@company.example\r\nDuration: 2026-12-31\r\nDescription: Short reason this VM exists");
         return m.Button("Open the VM list", "/").WithFooter(AdminFooter);

@@ -89,8 +89,7 @@ public sealed class PortalNotifier
         if (!digest.Any || !O.MailNotifyAdmins) return false;
 
         var admins = await PortalMail.AdminAddressesAsync(_db, O, ct);
-        var sent = await SendAsync(admins, PortalMails.HostAlerts(digest, O), ct);
-        return sent;
+        return await SendAsync(admins, PortalMails.HostAlerts(digest, O), ct);
     }
 
     /// <summary>Mail that a VM was brought back from Trash.</summary>

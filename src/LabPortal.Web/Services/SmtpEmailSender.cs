@@ -10,8 +10,8 @@ namespace LabPortal.Web.Services;
 /// </summary>
 public sealed class SmtpEmailSender : IEmailSender
 {
-    private AppSettings _settings;
-    private ILogger<SmtpEmailSender> _logger;
+    private readonly AppSettings _settings;
+    private readonly ILogger<SmtpEmailSender> _logger;
     public SmtpEmailSender(AppSettings settings, ILogger<SmtpEmailSender> log)
     {
         _settings = settings;
@@ -25,18 +25,18 @@ public sealed class SmtpEmailSender : IEmailSender
     public async Task<bool> SendAsync(IReadOnlyCollection<string> to, MailContent content, CancellationToken ct, bool required = false)
     {
         string subject = content.Subject;
-        (string html, string plainText) rendered = MailRenderer.Render(content, MailLinks.Base(this._settings.Current));
-        string html = rendered.html;
-        string plainText = rendered.plainText;
-        SmtpOptions smtp = this._settings.Current.Smtp;
+        var (html, plainText) = MailRenderer.Render(content, MailLinks.Base(_settings.Current));
+        SmtpOptions smtp = _settings.Current.Smtp;
         List<string> dest = (from x in to
                              where !string.IsNullOrWhiteSpace(x)
                              select x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        switch (dest.Count)
+        if (dest.Count == 0)
         {
-            case 0: if (required) {
-                    throw new InvalidOperationException("No recipients.");
-                } return false;
+            if (required)
+            {
+                throw new InvalidOperationException("No recipients.");
+            }
+            return false;
         }
 
         // A missing host counts as disabled. The plain-text body is logged in place of sending.
@@ -56,16 +56,15 @@ public sealed class SmtpEmailSender : IEmailSender
         }
         try
         {
-            SmtpClient smtpClient;
-            using (smtpClient = new SmtpClient(smtp.Host, smtp.Port)
+            using (var smtpClient = new SmtpClient(smtp.Host, smtp.Port)
             {
                 EnableSsl = smtp.UseSsl, DeliveryMethod = SmtpDeliveryMethod.Network
-             })
+            })
             {
                 // Non-positive TimeoutSeconds falls back to 20 seconds, and anything below 5 is
                 // raised to 5. For example, 0 gives 20000 ms, 3 gives 5000 ms and 30 gives 30000
                 // ms.
-                smtpClient.Timeout = Math.Max(5, ((smtp.TimeoutSeconds <= 0) ? 20 : smtp.TimeoutSeconds)) * 1000;
+                smtpClient.Timeout = Math.Max(5, smtp.TimeoutSeconds <= 0 ? 20 : smtp.TimeoutSeconds) * 1000;
                 // An explicit user wins over default credentials. With neither, no credentials are
                 // set.
                 if (!string.IsNullOrWhiteSpace(smtp.User))
@@ -76,14 +75,13 @@ public sealed class SmtpEmailSender : IEmailSender
                 {
                     smtpClient.UseDefaultCredentials = true;
                 }
-                MailMessage msg;
-                using (msg = new MailMessage
+                using (var msg = new MailMessage
                 {
-                    From = new MailAddress(smtp.From, "LAB Portal"), 
-                    Subject = subject, 
-                    SubjectEncoding = System.Text.Encoding.UTF8, 
-                    Body = plainText, 
-                    BodyEncoding = System.Text.Encoding.UTF8, 
+                    From = new MailAddress(smtp.From, "LAB Portal"),
+                    Subject = subject,
+                    SubjectEncoding = System.Text.Encoding.UTF8,
+                    Body = plainText,
+                    BodyEncoding = System.Text.Encoding.UTF8,
                     IsBodyHtml = false
                 })
                 {
@@ -108,7 +106,7 @@ public sealed class SmtpEmailSender : IEmailSender
         {
             // The inner exception's message is appended because it often holds the underlying
             // cause.
-            string text = ((ex.InnerException == null) ? ex.Message : (ex.Message + " (" + ex.InnerException.Message + ")"));
+            string text = ex.InnerException == null ? ex.Message : ex.Message + " (" + ex.InnerException.Message + ")";
             _logger.LogError(ex, "SMTP {Host}:{Port} failed for {To}", smtp.Host, smtp.Port, string.Join(", ", dest));
             throw new InvalidOperationException($"{smtp.Host}:{smtp.Port} — {text}", ex);
         }

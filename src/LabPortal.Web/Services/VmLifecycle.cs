@@ -75,7 +75,7 @@ public sealed class VmLifecycle
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
         // Removed VMs never enter the state machine. A resurfacing one is handled by Resurrect
         // from the inventory scan.
-        var vms = await _db.VirtualMachines.Include(v => v.Host).Where(v => v.Status != LabPortal.Core.VmStatus.Removed).ToListAsync(ct);
+        var vms = await _db.VirtualMachines.Include(v => v.Host).Where(v => v.Status != VmStatus.Removed).ToListAsync(ct);
         var o = _settings.Current;
 
         foreach (var vm in vms)
@@ -167,7 +167,7 @@ public sealed class VmLifecycle
         if (vm.IsRemoved) return;
         // Computed before the flags are set, so the Missing log entry is written only on the first
         // transition, not on every inventory scan.
-        bool changed = !vm.MissingFromHost && !string.Equals(vm.Status, LabPortal.Core.VmStatus.Missing, StringComparison.OrdinalIgnoreCase);
+        bool changed = !vm.MissingFromHost && !string.Equals(vm.Status, VmStatus.Missing, StringComparison.OrdinalIgnoreCase);
         vm.MissingFromHost = true;
         // A Decom VM keeps its Decom status; MissingFromHost alone records its absence.
         if (!vm.IsDecom) vm.Status = VmStatus.Missing;
@@ -624,13 +624,12 @@ public sealed class VmLifecycle
         // At most one open job per type and VM, however many passes find it due.
         bool open = await HasOpenJobAsync(vm.Id, new[] { type }, ct);
         if (open) return;
-        bool recentlyFailed = false;
         if (type == HostJob.TrashFiles)
         {
             var retryAfter = DateTime.UtcNow - TrashRetryDelay;
             // A trash attempt that failed (host kept the disks) waits TrashRetryDelay before the next one.
-            recentlyFailed = await _db.Jobs.AnyAsync(j => j.VirtualMachineId == vm.Id && j.Type == type
-                                              && j.Status == "Failed" && j.CompletedAtUtc != null && j.CompletedAtUtc > retryAfter, ct);
+            var recentlyFailed = await _db.Jobs.AnyAsync(j => j.VirtualMachineId == vm.Id && j.Type == type
+                                                  && j.Status == "Failed" && j.CompletedAtUtc != null && j.CompletedAtUtc > retryAfter, ct);
             if (recentlyFailed) return;
         }
         object payload = type == HostJob.Delete

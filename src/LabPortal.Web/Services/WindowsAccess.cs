@@ -13,7 +13,7 @@ namespace LabPortal.Web.Services;
 /// Identity and group membership for Integrated Windows Auth.
 /// Prefer System.DirectoryServices.AccountManagement and fall back to raw LDAP.
 /// </summary>
-[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public static class WindowsAccess
 {
     private static readonly ConcurrentDictionary<string, (bool Value, long Expires)> AdCache =

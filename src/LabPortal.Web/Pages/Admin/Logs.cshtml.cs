@@ -134,7 +134,7 @@ public class LogsModel : PageModel
 		{
 			// ObjectId is stored as text, so the id is formatted invariantly to compare as a
 			// string, e.g. 42 becomes "42".
-			string key = vmFilter.ToString(System.Globalization.CultureInfo.InvariantCulture);
+			string key = vmFilter.ToString(CultureInfo.InvariantCulture);
 			q = q.Where(a => a.ObjectType == "VM" && a.ObjectId == key);
 		}
 		q = Src switch
@@ -212,7 +212,6 @@ public class LogsModel : PageModel
 	/// <summary>A query-string fragment for the pager, keeping the filters.</summary>
 	public string QueryWith(long? before)
 	{
-		string sep = "?";
 		string[] p =
 		{
 			$"days={Days}",
@@ -224,6 +223,6 @@ public class LogsModel : PageModel
 		};
 		// Empty filters are left out. Days is always present, so the result is never a bare "?".
 		// For example, Days=7, Src="host" and before=1234 give "?days=7&src=host&before=1234".
-		return sep + string.Join('&', p.Where(x => x != null));
+		return "?" + string.Join('&', p.Where(x => x != null));
 	}
 }
