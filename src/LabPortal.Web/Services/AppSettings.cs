@@ -175,7 +175,7 @@ public sealed class AppSettings
         // SaveChanges, so if it fails the settings stay saved but unlogged.
         if (changes.Count > 0)
         {
-            AdminLog.Add(db, actor, "Settings", "portal", "SettingsChanged", string.Join("; ", changes));
+            AdminLog.Add(db, actor, AdminLog.Settings, "portal", "SettingsChanged", string.Join("; ", changes));
             await db.SaveChangesAsync(ct);
         }
     }
@@ -311,11 +311,11 @@ public sealed class AppSettings
         if (s.HostDownMinutes is > 0) o.HostDownMinutes = s.HostDownMinutes.Value;
         if (s.MailNotesDigestEnabled is { } mnd) o.MailNotesDigestEnabled = mnd;
         // Matching is case-sensitive. Any other transport or auth value keeps the file setting.
-        if (s.MailTransport is "Smtp" or "Graph") o.Graph.Transport = s.MailTransport;
+        if (s.MailTransport is GraphOptions.TransportSmtp or GraphOptions.TransportGraph) o.Graph.Transport = s.MailTransport;
         if (s.GraphTenantId != null) o.Graph.TenantId = s.GraphTenantId.Trim();
         if (s.GraphClientId != null) o.Graph.ClientId = s.GraphClientId.Trim();
         if (s.GraphSender != null) o.Graph.Sender = s.GraphSender.Trim();
-        if (s.GraphAuth is "Secret" or "Certificate") o.Graph.Auth = s.GraphAuth;
+        if (s.GraphAuth is GraphOptions.AuthSecret or GraphOptions.AuthCertificate) o.Graph.Auth = s.GraphAuth;
         if (s.GraphSecretExpires != null) o.Graph.SecretExpires = s.GraphSecretExpires.Trim();
         if (s.GraphCertThumbprint != null) o.Graph.CertThumbprint = GraphCertificates.CleanThumbprint(s.GraphCertThumbprint);
         if (s.GraphSaveToSentItems is { } sts) o.Graph.SaveToSentItems = sts;

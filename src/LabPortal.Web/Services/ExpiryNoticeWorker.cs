@@ -109,7 +109,7 @@ public sealed class ExpiryNoticeWorker : BackgroundService
                 vm.ExpiryNoticeSentUtc = DateTime.UtcNow;
                 vm.ExpiryNoticeForDate = expires;
                 VmLog.Add(db, vm, "portal",
-                    ownerAddress is not null ? "ExpiryNoticeOwner" : "ExpiryNoticeAdminsOnly",
+                    ownerAddress is not null ? VmLifecycle.OwnerNoticeAction : "ExpiryNoticeAdminsOnly",
                     ownerAddress is not null ? $"Duration {expires:yyyy-MM-dd}: notice sent to owner {ownerAddress}."
                         : $"Duration {expires:yyyy-MM-dd}: notice sent to admins only (no valid owner address).");
             }
@@ -156,7 +156,7 @@ public sealed class ExpiryNoticeWorker : BackgroundService
                 {
                     vm.ExpiryNoticeSentUtc = DateTime.UtcNow;
                     vm.ExpiryNoticeForDate = vm.ExpirationDate;
-                    VmLog.Add(db, vm, "portal", "ExpiryNoticeOwner",
+                    VmLog.Add(db, vm, "portal", VmLifecycle.OwnerNoticeAction,
                         $"Duration {vm.ExpirationDate:yyyy-MM-dd}: notice sent to owner {group.Key}" +
                         (items.Count > 1 ? $" (one mail for {items.Count} VMs)" : "") + ".");
                     summaryRows.Add(new PortalMails.NoticeRow(vm, left, "sent", MailTone.Ok));

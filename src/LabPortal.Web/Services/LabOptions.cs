@@ -190,7 +190,7 @@ public sealed class GraphOptions
     public string TenantId { get; set; } = "";
     public string ClientId { get; set; } = "";
     public string Sender { get; set; } = "";
-    public string Auth { get; set; } = "Secret";
+    public string Auth { get; set; } = AuthSecret;
     public string SecretExpires { get; set; } = "";
     public string CertThumbprint { get; set; } = "";
     public bool SaveToSentItems { get; set; } = true;

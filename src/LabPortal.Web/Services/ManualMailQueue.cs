@@ -123,7 +123,7 @@ public sealed class ManualMailQueue : BackgroundService
                         detail += $"; failed: {string.Join(", ", failed.Take(20))}{(failed.Count > 20 ? " ..." : "")} - {firstError}";
                     }
                     // "Partial" is also used when every recipient failed.
-                    AdminLog.Add(db, batch.Actor, "Mail", "manual",
+                    AdminLog.Add(db, batch.Actor, AdminLog.Mail, "manual",
                         failed.Count == 0 ? "ManualMailSent" : "ManualMailPartial", detail);
                     if (failed.Count > 0)
                     {

@@ -146,7 +146,7 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
         // The batch is queued before the log entry is saved, so a failing save still leaves the
         // mails queued.
         queue.Enqueue(new ManualMailBatch(actor.Current.Sam, FullSubject, who, items));
-        AdminLog.Add(db, actor.Current.Sam, "Mail", "manual", "ManualMailQueued",
+        AdminLog.Add(db, actor.Current.Sam, AdminLog.Mail, "manual", "ManualMailQueued",
             $"\"{FullSubject}\" to {who}");
         await db.SaveChangesAsync(ct);
 
@@ -213,13 +213,13 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
             // both cases.
             await mailer.SendAsync(to, mail, ct, required: true);
             TempData["TplOk"] = $"Test \"{label}\" sent to {string.Join(", ", to)}.";
-            AdminLog.Add(db, actor.Current.Sam, "Mail", "template", "TemplateTestSent",
+            AdminLog.Add(db, actor.Current.Sam, AdminLog.Mail, "template", "TemplateTestSent",
                 $"\"{label}\" to {string.Join(", ", to)}");
         }
         catch (Exception ex)
         {
             TempData["TplError"] = $"Sending failed: {ex.Message}";
-            AdminLog.Add(db, actor.Current.Sam, "Mail", "template", "TemplateTestFailed",
+            AdminLog.Add(db, actor.Current.Sam, AdminLog.Mail, "template", "TemplateTestFailed",
                 $"\"{label}\" to {string.Join(", ", to)} - {ex.Message}");
         }
         await db.SaveChangesAsync(ct);

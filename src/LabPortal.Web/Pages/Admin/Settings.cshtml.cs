@@ -56,7 +56,7 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
     [BindProperty] public int TrashRetentionDays { get; set; } = 30;
     [BindProperty] public int JobTimeoutMinutes { get; set; } = 120;
     [BindProperty] public int MassMissingHoldMinutes { get; set; } = 30;
-    [BindProperty] public string DisplayTimeZone { get; set; } = "Central European Standard Time";
+    [BindProperty] public string DisplayTimeZone { get; set; } = PortalTime.DefaultZoneId;
     [BindProperty] public string PortalUrl { get; set; } = "";
     [BindProperty] public bool AutoDecomEnabled { get; set; }
     [BindProperty] public bool AutoTrashMissingEnabled { get; set; } = true;
@@ -75,11 +75,11 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
     [BindProperty] public int HostDownMinutes { get; set; } = 15;
     [BindProperty] public bool MailNotesDigestEnabled { get; set; } = true;
 
-    [BindProperty] public string MailTransport { get; set; } = "Smtp";
+    [BindProperty] public string MailTransport { get; set; } = GraphOptions.TransportSmtp;
     [BindProperty] public string GraphTenantId { get; set; } = "";
     [BindProperty] public string GraphClientId { get; set; } = "";
     [BindProperty] public string GraphSender { get; set; } = "";
-    [BindProperty] public string GraphAuth { get; set; } = "Secret";
+    [BindProperty] public string GraphAuth { get; set; } = GraphOptions.AuthSecret;
     [BindProperty] public string GraphSecret { get; set; } = "";
     [BindProperty] public string GraphSecretExpires { get; set; } = "";
     [BindProperty] public string GraphCertThumbprint { get; set; } = "";
@@ -245,11 +245,11 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
 
         SmtpEnabled = o.Smtp.Enabled;
 
-        MailTransport = o.Graph.IsGraph ? "Graph" : "Smtp";
+        MailTransport = o.Graph.IsGraph ? GraphOptions.TransportGraph : GraphOptions.TransportSmtp;
         GraphTenantId = o.Graph.TenantId;
         GraphClientId = o.Graph.ClientId;
         GraphSender = o.Graph.Sender;
-        GraphAuth = o.Graph.UsesCertificate ? "Certificate" : "Secret";
+        GraphAuth = o.Graph.UsesCertificate ? GraphOptions.AuthCertificate : GraphOptions.AuthSecret;
         GraphSecretExpires = o.Graph.SecretExpires;
         GraphCertThumbprint = o.Graph.CertThumbprint;
         GraphSaveToSentItems = o.Graph.SaveToSentItems;
@@ -349,11 +349,11 @@ public class SettingsModel(ActorAccessor actor, AppSettings settings, IEmailSend
         AdminEmails = SplitEmails(AdminEmailsText),
 
         SmtpEnabled = SmtpEnabled,
-        MailTransport = MailTransport == "Graph" ? "Graph" : "Smtp",
+        MailTransport = MailTransport == GraphOptions.TransportGraph ? GraphOptions.TransportGraph : GraphOptions.TransportSmtp,
         GraphTenantId = (GraphTenantId ?? "").Trim(),
         GraphClientId = (GraphClientId ?? "").Trim(),
         GraphSender = (GraphSender ?? "").Trim(),
-        GraphAuth = GraphAuth == "Certificate" ? "Certificate" : "Secret",
+        GraphAuth = GraphAuth == GraphOptions.AuthCertificate ? GraphOptions.AuthCertificate : GraphOptions.AuthSecret,
         GraphSecretPlain = GraphSecret,
         GraphSecretExpires = DateOnly.TryParse(GraphSecretExpires, CultureInfo.InvariantCulture, out var ge)
             ? ge.ToString("yyyy-MM-dd") : "",

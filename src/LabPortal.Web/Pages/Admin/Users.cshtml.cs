@@ -54,7 +54,7 @@ public class UsersModel : PageModel
         try
         {
             WindowsAccess.AddToGroup(options, group, name);
-            AdminLog.Add(_db, _actor.Current.DisplayName, "User", name, "AdGroupAdd",
+            AdminLog.Add(_db, _actor.Current.DisplayName, AdminLog.User, name, "AdGroupAdd",
                 $"{name} added to AD group {group}.");
             _db.SaveChanges();
             TempData["Ok"] = $"{name} added to {group}.";
@@ -88,7 +88,7 @@ public class UsersModel : PageModel
         try
         {
             WindowsAccess.RemoveFromGroup(options, group, name);
-            AdminLog.Add(_db, _actor.Current.DisplayName, "User", name, "AdGroupRemove",
+            AdminLog.Add(_db, _actor.Current.DisplayName, AdminLog.User, name, "AdGroupRemove",
                 $"{name} removed from AD group {group}.");
             _db.SaveChanges();
             TempData["Ok"] = $"{name} removed from {group}.";
@@ -115,14 +115,14 @@ public class UsersModel : PageModel
         if (existing == null)
         {
             _db.PortalUsers.Add(new PortalUser { SamAccountName = name, IsAdmin = isAdmin });
-            AdminLog.Add(_db, _actor.Current.DisplayName, "User", name, "PortalUserAdd",
+            AdminLog.Add(_db, _actor.Current.DisplayName, AdminLog.User, name, "PortalUserAdd",
                 $"{name} added as portal {(isAdmin ? "admin" : "user")}.");
             TempData["Ok"] = $"{name} added.";
         }
         else
         {
             existing.IsAdmin = isAdmin;
-            AdminLog.Add(_db, _actor.Current.DisplayName, "User", name, "PortalUserUpdate",
+            AdminLog.Add(_db, _actor.Current.DisplayName, AdminLog.User, name, "PortalUserUpdate",
                 $"{name} is now portal {(isAdmin ? "admin" : "user")}.");
             TempData["Ok"] = $"{name} updated.";
         }
@@ -145,7 +145,7 @@ public class UsersModel : PageModel
             }
 
             row.IsAdmin = !row.IsAdmin;
-            AdminLog.Add(_db, _actor.Current.DisplayName, "User", row.SamAccountName,
+            AdminLog.Add(_db, _actor.Current.DisplayName, AdminLog.User, row.SamAccountName,
                 row.IsAdmin ? "PortalAdminOn" : "PortalAdminOff",
                 $"{row.SamAccountName}: portal admin {(row.IsAdmin ? "granted" : "revoked")}.");
             await _db.SaveChangesAsync(ct);
@@ -167,7 +167,7 @@ public class UsersModel : PageModel
             }
 
             _db.PortalUsers.Remove(row);
-            AdminLog.Add(_db, _actor.Current.DisplayName, "User", row.SamAccountName, "PortalUserDelete",
+            AdminLog.Add(_db, _actor.Current.DisplayName, AdminLog.User, row.SamAccountName, "PortalUserDelete",
                 $"{row.SamAccountName} removed from portal users.");
             await _db.SaveChangesAsync(ct);
         }
