@@ -120,8 +120,7 @@ public static class MailRenderer
 
         foreach (var block in c.Blocks)
         {
-            // Font and text colour are written out here with the same values as Font and Text.
-            sb.Append($"<tr><td class=\"pad\" style=\"padding:12px 28px 4px 28px;font-family:'Segoe UI',system-ui,-apple-system,Roboto,Arial,sans-serif;font-size:15px;line-height:1.55;color:#ececec;\">");
+            sb.Append($"<tr><td class=\"pad\" style=\"padding:12px 28px 4px 28px;font-family:{Font};font-size:15px;line-height:1.55;color:{Text};\">");
             switch (block)
             {
                 case MailBlock.Paragraph p:
@@ -129,12 +128,12 @@ public static class MailRenderer
                     break;
 
                 case MailBlock.FactTable t:
-                    sb.Append("<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\" bgcolor=\"#1e232b\" style=\"background:#1e232b;border:1px solid #2a3038;border-radius:10px;\">");
+                    sb.Append($"<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\" bgcolor=\"{Panel2}\" style=\"background:{Panel2};border:1px solid {Line};border-radius:10px;\">");
                     for (var i = 0; i < t.Rows.Count; i++)
                     {
                         // The last row drops its border so it doesn't double up with the table's
                         // own border. With 3 rows, rows 0 and 1 get a separator.
-                        var sep = i == t.Rows.Count - 1 ? "" : "border-bottom:1px solid #2a3038;";
+                        var sep = i == t.Rows.Count - 1 ? "" : $"border-bottom:1px solid {Line};";
                         // Labels are only escaped. Values go through Inline, so **bold** and line
                         // breaks work in values only.
                         sb.Append($"<tr><td class=\"fact-l\" width=\"34%\" valign=\"top\" style=\"padding:9px 14px;{sep}font-size:13px;color:{Muted};\">{E(t.Rows[i].Label)}</td><td valign=\"top\" style=\"padding:9px 14px;{sep}font-size:14px;color:{Text};word-break:break-word;\">{Inline(t.Rows[i].Value)}</td></tr>");
@@ -153,12 +152,12 @@ public static class MailRenderer
                     {
                         sb.Append($"<div style=\"font-size:13px;color:{Muted};margin:0 0 6px 0;\">{E(it.Title)}</div>");
                     }
-                    sb.Append($"<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\" bgcolor=\"#1e232b\" style=\"background:#1e232b;border:1px solid #2a3038;border-radius:10px;\">");
+                    sb.Append($"<table role=\"presentation\" width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\" bgcolor=\"{Panel2}\" style=\"background:{Panel2};border:1px solid {Line};border-radius:10px;\">");
                     for (var i = 0; i < it.Lines.Count; i++)
                     {
                         // When a More row follows, the last line keeps its separator to divide it
                         // from the More text.
-                        var sep = i == it.Lines.Count - 1 && it.More == null ? "" : "border-bottom:1px solid #2a3038;";
+                        var sep = i == it.Lines.Count - 1 && it.More == null ? "" : $"border-bottom:1px solid {Line};";
                         sb.Append($"<tr><td width=\"18\" valign=\"top\" style=\"padding:8px 0 8px 14px;{sep}color:{Accent};font-size:14px;\">&#8226;</td><td style=\"padding:8px 14px 8px 6px;{sep}font-size:14px;color:{Text};word-break:break-word;\">{Inline(it.Lines[i])}</td></tr>");
                     }
                     if (it.More != null)
@@ -176,7 +175,7 @@ public static class MailRenderer
                         sb.Append($"<div style=\"font-size:13px;font-weight:600;color:{Text};margin:0 0 6px 0;\">{Inline(g.Title)}</div>");
                     }
                     // No role="presentation" here: this is a real data table with th headers.
-                    sb.Append($"<table width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\" bgcolor=\"#1e232b\" style=\"background:#1e232b;border:1px solid #2a3038;border-radius:10px;border-collapse:separate;\">");
+                    sb.Append($"<table width=\"100%\" cellpadding=\"0\" cellspacing=\"0\" border=\"0\" bgcolor=\"{Panel2}\" style=\"background:{Panel2};border:1px solid {Line};border-radius:10px;border-collapse:separate;\">");
                     sb.Append("<tr>");
                     foreach (var h in g.Headers)
                     {
@@ -187,7 +186,7 @@ public static class MailRenderer
                     {
                         var row = g.Rows[ri];
                         var lastRow = ri == g.Rows.Count - 1 && g.More == null;
-                        var sep = lastRow ? "" : "border-bottom:1px solid #2a3038;";
+                        var sep = lastRow ? "" : $"border-bottom:1px solid {Line};";
                         // A row without a tone falls back to the normal text colour.
                         var rowTone = row.Tone is { } rt ? ToneColors(rt).Accent : Text;
                         sb.Append("<tr>");
@@ -198,7 +197,7 @@ public static class MailRenderer
                             var cell = ci < row.Cells.Length ? row.Cells[ci] : "";
                             // A tint strip on the row's first cell carries the verdict down the row.
                             var strip = ci == 0 && row.Tone is not null && row.ToneCell < 0 ? "border-left:3px solid " + rowTone + ";" : "";
-                            var color = row.Tone is not null && row.ToneCell == ci ? "color:" + rowTone + ";font-weight:600;" : "color:#ececec;";
+                            var color = row.Tone is not null && row.ToneCell == ci ? "color:" + rowTone + ";font-weight:600;" : $"color:{Text};";
                             sb.Append($"<td valign=\"top\" style=\"padding:8px 12px;{sep}{strip}font-size:13.5px;{color}word-break:break-word;\">{Inline(cell)}</td>");
                         }
                         sb.Append("</tr>");
@@ -388,7 +387,7 @@ public static class MailRenderer
     /// Escaping first means a log line cannot smuggle markup in.
     /// </summary>
     private static string Inline(string s)
-        => Regex.Replace(E(s), @"\*\*(.+?)\*\*", "<strong style=\"color:#ececec;font-weight:650;\">$1</strong>")
+        => Regex.Replace(E(s), @"\*\*(.+?)\*\*", $"<strong style=\"color:{Text};font-weight:650;\">$1</strong>")
             .Replace("\r\n", "\n").Replace("\n", "<br>");
 
     /// <summary>
