@@ -253,7 +253,7 @@ public static class PortalMails
         if (d.DisksRecovered.Count > 0)
             m.List("Disk space back above the threshold", d.DisksRecovered);
 
-        return m.Button("Open Hosts", "/Admin/Hosts").WithFooter("You get this mail as a LAB Portal admin recipient (Settings → SMTP). One mail collects all hosts.");
+        return m.Button("Open Hosts", "/Admin/Hosts").WithFooter(AdminFooter + " One mail collects all hosts.");
     }
 
     public static MailContent ExpiryForOwner(string? owner, IReadOnlyList<(VirtualMachine Vm, int Days)> vms, LabOptions o)
