@@ -113,38 +113,38 @@ public class IndexModel : PageModel
             .OrderBy(s => s)
             .ToList();
 
-        IEnumerable<VirtualMachine> s = all;
+        IEnumerable<VirtualMachine> matching = all;
 
         if (!string.IsNullOrEmpty(OwnerFilter))
         {
-            s = OwnerFilter == "-"
-                ? s.Where(v => string.IsNullOrWhiteSpace(v.OwnerEmail))
-                : s.Where(v => string.Equals(v.OwnerEmail, OwnerFilter, StringComparison.OrdinalIgnoreCase));
+            matching = OwnerFilter == "-"
+                ? matching.Where(v => string.IsNullOrWhiteSpace(v.OwnerEmail))
+                : matching.Where(v => string.Equals(v.OwnerEmail, OwnerFilter, StringComparison.OrdinalIgnoreCase));
         }
 
         if (!string.IsNullOrEmpty(HostFilter))
         {
-            s = s.Where(v => string.Equals(v.Host?.Hostname, HostFilter, StringComparison.OrdinalIgnoreCase));
+            matching = matching.Where(v => string.Equals(v.Host?.Hostname, HostFilter, StringComparison.OrdinalIgnoreCase));
         }
 
         if (!string.IsNullOrEmpty(Query))
         {
-            s = s.Where(v => v.VmName.Contains(Query, StringComparison.OrdinalIgnoreCase));
+            matching = matching.Where(v => v.VmName.Contains(Query, StringComparison.OrdinalIgnoreCase));
         }
 
         switch (Filter)
         {
             case "warnings":
-                Vms = s.Where(v => v.HasPathWarning || v.HasNotesWarning).ToList();
+                Vms = matching.Where(v => v.HasPathWarning || v.HasNotesWarning).ToList();
                 break;
             case "expiring":
-                Vms = s.Where(v => v.ExpirationDate is { } d && d <= cutoff).ToList();
+                Vms = matching.Where(v => v.ExpirationDate is { } d && d <= cutoff).ToList();
                 break;
             case "notes":
-                Vms = s.Where(v => v.HasNotesWarning).ToList();
+                Vms = matching.Where(v => v.HasNotesWarning).ToList();
                 break;
             default:
-                Vms = s.ToList();
+                Vms = matching.ToList();
                 break;
         }
     }

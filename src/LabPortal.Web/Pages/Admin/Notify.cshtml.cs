@@ -257,15 +257,15 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
 
         // Works on a copy so the sample dates below do not alter the loaded VM. The copy still
         // shares its Host object.
-        var sample2 = Copy(sample);
+        var sampleCopy = Copy(sample);
         // "expired" uses two days ago to match the -2 passed to Expiry below.
-        sample2.ExpirationDate = key == "expiring" ? today.AddDays(o.ExpiryNoticeDaysSafe) : today.AddDays(-2);
-        sample2.DecomAtUtc = DateTime.UtcNow;
+        sampleCopy.ExpirationDate = key == "expiring" ? today.AddDays(o.ExpiryNoticeDaysSafe) : today.AddDays(-2);
+        sampleCopy.DecomAtUtc = DateTime.UtcNow;
         // Places the trash date so the purge falls exactly PurgeWarningDays from now. With
         // retention 30 and warning 7, the VM was trashed 23 days ago and is purged in 7 days.
-        sample2.TrashedAtUtc = DateTime.UtcNow.AddDays(-(o.TrashRetentionDaysSafe - o.PurgeWarningDaysSafe));
-        sample2.RemovedReason ??= "Duration expired (Decom)";
-        var purgeAt = (sample2.TrashedAtUtc ?? DateTime.UtcNow).AddDays(o.TrashRetentionDaysSafe);
+        sampleCopy.TrashedAtUtc = DateTime.UtcNow.AddDays(-(o.TrashRetentionDaysSafe - o.PurgeWarningDaysSafe));
+        sampleCopy.RemovedReason ??= "Duration expired (Decom)";
+        var purgeAt = (sampleCopy.TrashedAtUtc ?? DateTime.UtcNow).AddDays(o.TrashRetentionDaysSafe);
 
         DateOnly? Day(int days) => today.AddDays(days);
 
@@ -279,13 +279,13 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
         // several VMs of one owner
         var ownerVms = new List<(VirtualMachine vm, int days)>
         {
-            (WithHost(sample2.VmName, -2), -2),
+            (WithHost(sampleCopy.VmName, -2), -2),
             (WithHost("LAB-WEB02", 3, hostName: "SRV-HV-SBOX2"), 3),
             (WithHost("LAB-TEST-AD", o.ExpiryNoticeDaysSafe), o.ExpiryNoticeDaysSafe)
         };
         var purgeVms = new List<(VirtualMachine vm, DateTime at)>
         {
-            (WithHost(sample2.VmName, -40), purgeAt),
+            (WithHost(sampleCopy.VmName, -40), purgeAt),
             (WithHost("LAB-WEB02", -35, hostName: "SRV-HV-SBOX2"), purgeAt.AddDays(1))
         };
 
@@ -323,15 +323,15 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
         // Any key not listed, including "test", gives the plain test mail.
         return key switch
         {
-            "expiring" => PortalMails.Expiry(sample2, host.Hostname, o.ExpiryNoticeDaysSafe, o),
-            "expired" => PortalMails.Expiry(sample2, host.Hostname, -2, o),
-            "off" => PortalMails.TurnedOff(sample2, host.Hostname, true, o),
-            "trash" => PortalMails.Trashed(sample2, host.Hostname, DateTime.UtcNow.AddDays(o.TrashRetentionDaysSafe), 3, 84.2, o),
-            "purge" => PortalMails.PurgeWarning(sample2, host.Hostname, purgeAt),
-            "restored" => PortalMails.Restored(Restored(sample2, today, o), host.Hostname),
-            "expiry-owner" => PortalMails.ExpiryForOwner(sample2.OwnerEmail ?? "alex.sample@lab.example", ownerVms, o),
+            "expiring" => PortalMails.Expiry(sampleCopy, host.Hostname, o.ExpiryNoticeDaysSafe, o),
+            "expired" => PortalMails.Expiry(sampleCopy, host.Hostname, -2, o),
+            "off" => PortalMails.TurnedOff(sampleCopy, host.Hostname, true, o),
+            "trash" => PortalMails.Trashed(sampleCopy, host.Hostname, DateTime.UtcNow.AddDays(o.TrashRetentionDaysSafe), 3, 84.2, o),
+            "purge" => PortalMails.PurgeWarning(sampleCopy, host.Hostname, purgeAt),
+            "restored" => PortalMails.Restored(Restored(sampleCopy, today, o), host.Hostname),
+            "expiry-owner" => PortalMails.ExpiryForOwner(sampleCopy.OwnerEmail ?? "alex.sample@lab.example", ownerVms, o),
             "expiry-summary" => PortalMails.ExpirySummary(rows, o),
-            "purge-owner" => PortalMails.PurgeForOwner(sample2.OwnerEmail ?? "alex.sample@lab.example", purgeVms),
+            "purge-owner" => PortalMails.PurgeForOwner(sampleCopy.OwnerEmail ?? "alex.sample@lab.example", purgeVms),
             "purge-summary" => PortalMails.PurgeSummary(purgeVms),
             "hosts" => PortalMails.HostAlerts(hostAlerts, o),
             "hosts-back" => PortalMails.HostAlerts(hostBack, o),
@@ -339,14 +339,14 @@ public class NotifyModel(LabPortalDbContext db, ActorAccessor actor, AppSettings
             _ => PortalMails.Test(o, actor.Current.Sam)
         };
 
-        // Local functions may follow the return. They capture sample2, host and o from above.
+        // Local functions may follow the return. They capture sampleCopy, host and o from above.
         VirtualMachine WithHost(string name, int days, string? owner = null, string? hostName = null)
             => new()
             {
-                VmName = name, OwnerEmail = owner ?? sample2.OwnerEmail, Host = new Host { Hostname = hostName ?? host.Hostname },
+                VmName = name, OwnerEmail = owner ?? sampleCopy.OwnerEmail, Host = new Host { Hostname = hostName ?? host.Hostname },
                 ExpirationDate = Day(days), TrashedAtUtc = DateTime.UtcNow.AddDays(-(o.TrashRetentionDaysSafe - o.PurgeWarningDaysSafe))
             };
-        // Changes sample2 in place. Only one switch arm runs, so no other sample sees the new
+        // Changes sampleCopy in place. Only one switch arm runs, so no other sample sees the new
         // date.
         static VirtualMachine Restored(VirtualMachine v, DateOnly today, LabOptions o) { v.ExpirationDate = today.AddDays(o.DefaultExtendDaysSafe); return v; }
     }
