@@ -2,7 +2,7 @@ namespace LabPortal.Web.Services;
 
 /// <summary>
 /// Converts stored UTC instants to the zone for display and form round-trip.
-/// Default: Central European Standard Time. Configure once at startup from settings.json.
+/// Default: Central European Standard Time. Configured from the settings on every load and save.
 /// </summary>
 public static class PortalTime
 {

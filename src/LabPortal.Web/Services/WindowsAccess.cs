@@ -267,8 +267,9 @@ public static class WindowsAccess
     /// <summary>
     /// Look up the mail/UPN of ANY account in Active Directory.
     ///
-    /// Used to pre-fill the VM owner from a csv: the owner's mail is
-    /// wanted even before that person has logged in to the portal.
+    /// Used to fill the VM owner from an account name (the disk's creator,
+    /// or one typed in): the owner's mail is wanted even before that person
+    /// has logged in to the portal.
     ///
     /// Returns FALSE only when the lookup itself failed; otherwise TRUE,
     /// with mail left null when no usable address was found.
